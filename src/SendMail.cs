@@ -225,6 +225,8 @@ namespace SendMail
 							return false;
 						} // no recipient?
 
+						try
+						{
 						_oMailMessage.Sender = new MailAddress( _cSender );
 						_oMailMessage.From   = new MailAddress( _cSender );
 
@@ -266,8 +268,6 @@ namespace SendMail
 							_oMailMessage.Headers.Add("X-Mailer", _cXMailer );
 						} // if ( !String.IsNullOrEmpty( _cXMailer ) )
 
-						try
-						{
 							_oSmtpClient = new SmtpClient();
 							_oSmtpClient.Host = _cServerName;
 
@@ -293,7 +293,7 @@ namespace SendMail
 						}
 						catch ( Exception ex ) 
 						{ 
-							 System.Diagnostics.Debug.WriteLine( string.Format( "Error at SmtpSender:Process:\r\n" + ex.Message + "\r\n" + ex.StackTrace ) );
+							 System.Diagnostics.Debug.WriteLine( "Error at SmtpSender:Process:\r\n" + ex.Message + "\r\n" + ex.StackTrace );
 							_cErrorMessage = ex.Message;
 							_bRetVal = false;
 						}

@@ -155,6 +155,19 @@ namespace SendMail.Tests
 					_oSender.AddTo( "to@example.com" );
 					Assert.False( _oSender.Process( "Hello", "Body", false ) );
 					Assert.NotEmpty( _oSender.ErrorMessage );
+
+					_oSender = NewSender( _oServer.nPort );
+					_oSender.AddTo( "to@example.com" );
+					_oSender.Sender = "";
+					Assert.False( _oSender.Process( "Hello", "Body", false ) );
+					Assert.Contains( "address", _oSender.ErrorMessage );
+
+					_oSender = NewSender( _oServer.nPort );
+					_oSender.AddTo( "to@example.com" );
+					_oSender.AddAttachment( "{missing}.txt" );
+					Assert.False( _oSender.Process( "Hello", "Body", false ) );
+					Assert.Contains( "{missing}.txt", _oSender.ErrorMessage );
+					Assert.Empty( _oServer.oMessages );
 				} // Failure()
 
 			} // SmtpSenderTests
