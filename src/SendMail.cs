@@ -4,13 +4,6 @@ using System.Net.Mail;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
 
-public static class Functions
-{
-	static Functions()
-	{
-	}
-}
-
 namespace SendMail
 {
 			#region "ISmtpSender"
